@@ -11,9 +11,10 @@ namespace Melvitix.ShazamKit.Dsp
 		public const int Count = 4;
 
 		/// <summary>
-		/// Hertz per corrected frequency bin.
+		/// Hertz per corrected frequency bin: a 2048-point FFT bin at 16 kHz is 7.8125 Hz, and a
+		/// corrected bin is a 64th of it.
 		/// </summary>
-		public const double HertzPerCorrectedBin = 0.11920928955078125;
+		public const double HertzPerCorrectedBin = 16000.0 / 2048 / 64;
 
 		/// <summary>
 		/// Lowest frequency a classified peak may have.
@@ -44,7 +45,7 @@ namespace Melvitix.ShazamKit.Dsp
 			double hertz = ToHertz(correctedPeakFrequencyBin);
 
 			// Values below 250 Hz or above 5500 Hz return false with band 0. For example, bin 2000
-			// is about 238 Hz and is rejected.
+			// is about 244 Hz and is rejected.
 			if (hertz is < MinimumHertz or > MaximumHertz)
 			{
 				band = FrequencyBand.Band0;
