@@ -19,13 +19,13 @@ public class SignatureTests
     /// Tone bursts whose note changes every quarter second; each note swells and fades, since a
     /// steady tone does not stand out from the frames around it and gives almost no peaks.
     /// </summary>
-    internal static short[] ToneBursts(int[] tones, int seconds)
+    private static short[] ToneBursts(int seconds)
     {
         var pcm = new short[SampleRate * seconds];
         for (int i = 0; i < pcm.Length; i++)
         {
             int note = SampleRate / 4;
-            int tone = tones[i / note % tones.Length];
+            int tone = Tones[i / note % Tones.Length];
             double envelope = Math.Sin(Math.PI * (i % note) / note);
             pcm[i] = (short)(12_000 * envelope * Math.Sin(2 * Math.PI * tone * i / SampleRate));
         }
@@ -33,7 +33,7 @@ public class SignatureTests
         return pcm;
     }
 
-    internal static byte[] EncodeContainer(IReadOnlyList<byte[]> payloads, long sampleCount) =>
+    private static byte[] EncodeContainer(IReadOnlyList<byte[]> payloads, long sampleCount) =>
         SignatureContainer.Encode(new SignatureContainerData(
             SignatureSampleRate.Hz16000,
             SignatureContainer.ComputeSampleCountField(SignatureSampleRate.Hz16000, (int)sampleCount),
@@ -43,7 +43,7 @@ public class SignatureTests
     public void GeneratesASignatureAndReadsItBack()
     {
         var detector = new PeakDetector();
-        detector.Append(ToneBursts(Tones, 4));
+        detector.Append(ToneBursts(4));
 
         var bands = Enum.GetValues<FrequencyBand>();
         foreach (FrequencyBand band in bands)
