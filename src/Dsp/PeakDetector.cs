@@ -144,7 +144,7 @@ public sealed class PeakDetector
 		{
 			// Input is cut at 128-sample boundaries, so a hop is scanned once per 128 samples
 			// consumed, however the caller splits its buffers.
-			int toHop = 128 - (int)(_sampleCount % 128);
+			int toHop = SpectralAnalyzer.HopLength - (int)(_sampleCount % SpectralAnalyzer.HopLength);
 			int count = Math.Min(samples.Length, toHop);
 			_analyzer.Append(samples[..count]);
 			_sampleCount += count;
