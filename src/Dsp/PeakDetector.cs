@@ -251,7 +251,7 @@ public sealed class PeakDetector
 
 		// A zero denominator is counted, and the peak is still emitted. Its offset is then
 		// infinite or NaN, and the saturating cast below handles it.
-		if (interpolation.Variation1 == 0f)
+		if (interpolation.Denominator == 0f)
 		{
 			_degenerateInterpolationCount++;
 		}
@@ -278,10 +278,10 @@ public sealed class PeakDetector
 		float magnitude = LogMagnitude(raw);
 		float low = LogMagnitude(rawBefore);
 		float high = LogMagnitude(rawAfter);
-		float variation1 = (2f * magnitude - low) - high;
+		float denominator = (2f * magnitude - low) - high;
 		// The parabola vertex offset is in 64ths of a bin. ±32 corresponds to ±half a bin when the
 		// curvature is typical.
-		float offset = ((high - low) * 32f) / variation1;
+		float offset = ((high - low) * 32f) / denominator;
 		// For example, bin 100 with offset 12.5 gives 6412.5, which saturates to int 6412 and then
 		// truncates to 16 bits.
 		ushort corrected = RustCompatCasts.TruncatingCastToUInt16(RustCompatCasts.SaturatingCastToInt32(bin * 64 + offset));
@@ -289,7 +289,7 @@ public sealed class PeakDetector
 		return new PeakInterpolation(
 			RustCompatCasts.TruncatingCastToUInt16(RustCompatCasts.SaturatingCastToInt32(magnitude)),
 			corrected,
-			variation1,
+			denominator,
 			offset);
 	}
 
@@ -298,11 +298,11 @@ public sealed class PeakDetector
 
 	/// <param name="Magnitude">Log magnitude, saturated to int and truncated to 16 bits.</param>
 	/// <param name="CorrectedFrequencyBin">bin * 64 + offset, saturated to int and truncated to 16 bits.</param>
-	/// <param name="Variation1">(2m - low) - high.</param>
-	/// <param name="Variation2">(high - low) * 32 / variation1; distance to peak centre.</param>
+	/// <param name="Denominator">(2m - low) - high.</param>
+	/// <param name="Offset">(high - low) * 32 / denominator; distance to peak centre.</param>
 	internal readonly record struct PeakInterpolation(
 		ushort Magnitude,
 		ushort CorrectedFrequencyBin,
-		float Variation1,
-		float Variation2);
+		float Denominator,
+		float Offset);
 }
