@@ -125,7 +125,7 @@ public sealed class PeakDetector
 	/// <summary>
 	/// Peaks of a band in emission order.
 	/// </summary>
-	/// <param name="band">FrequencyBand</param>
+	/// <param name="band">The band.</param>
 	public IReadOnlyList<Peak> Peaks(FrequencyBand band)
 	{
 		if ((int)band is < 0 or >= FrequencyBands.Count)
@@ -137,7 +137,7 @@ public sealed class PeakDetector
 	}
 
 	/// <summary>Feeds signed 16-bit PCM samples.</summary>
-	/// <param name="samples">short</param>
+	/// <param name="samples">The samples, split at any point.</param>
 	public void Append(ReadOnlySpan<short> samples)
 	{
 		while (!samples.IsEmpty)
