@@ -87,38 +87,38 @@ internal sealed record ShazamKitResponse
     var videoId = song?.Relationships?.MusicVideos?.Data?.FirstOrDefault()?.Id;
     var video = Lookup(Resources?.MusicVideos, videoId);
 
-    var songAttrs = shazamSong?.Attributes;
-    var trackAttrs = song?.Attributes;
+    var shazamSongAttrs = shazamSong?.Attributes;
+    var songAttrs = song?.Attributes;
     var videoAttrs = video?.Attributes;
 
     // Artist prefers the shazam-song, then the song, then the video; Subtitle and Artist always
     // hold the same value.
-    var artist = songAttrs?.ArtistName
-                 ?? trackAttrs?.ArtistName
+    var artist = shazamSongAttrs?.ArtistName
+                 ?? songAttrs?.ArtistName
                  ?? videoAttrs?.ArtistName;
 
     return new MatchedMediaItem
     {
-      Title = songAttrs?.Name
-              ?? trackAttrs?.Name
+      Title = shazamSongAttrs?.Name
+              ?? songAttrs?.Name
               ?? videoAttrs?.Name,
       Subtitle = artist,
       Artist = artist,
-      ArtworkUrl = UriOrNull(songAttrs?.Artwork?.Url
-                             ?? trackAttrs?.Artwork?.Url),
+      ArtworkUrl = UriOrNull(shazamSongAttrs?.Artwork?.Url
+                             ?? songAttrs?.Artwork?.Url),
       VideoUrl = UriOrNull(videoAttrs?.Previews?.FirstOrDefault()?.Url
                            ?? videoAttrs?.Url),
-      Genres = trackAttrs?.GenreNames
+      Genres = songAttrs?.GenreNames
                ?? videoAttrs?.GenreNames
                ?? new List<string>(),
-      ExplicitContent = string.Equals(trackAttrs?.ContentRating,
+      ExplicitContent = string.Equals(songAttrs?.ContentRating,
                                       "explicit",
                                       StringComparison.OrdinalIgnoreCase),
-      Isrc = trackAttrs?.Isrc ?? videoAttrs?.Isrc,
+      Isrc = songAttrs?.Isrc ?? videoAttrs?.Isrc,
       ShazamId = shazamId,
       AppleMusicId = song?.Id ?? appleId,
-      AppleMusicUrl = UriOrNull(trackAttrs?.Url),
-      WebUrl = UriOrNull(songAttrs?.ShazamUrl),
+      AppleMusicUrl = UriOrNull(songAttrs?.Url),
+      WebUrl = UriOrNull(shazamSongAttrs?.ShazamUrl),
       MatchOffset = TimeSpan.FromSeconds(shazamSong?.Meta?.MatchOffset ?? 0),
       FrequencySkew = shazamSong?.Meta?.FrequencySkew ?? 0f
     };
