@@ -22,7 +22,7 @@ internal static class Crc32
         uint register = 0xFFFFFFFF;
         foreach (byte value in data)
         {
-            register = Table[(int)((register ^ value) & 0xFF)] ^ (register >> 8);
+            register = Table[(register ^ value) & 0xFF] ^ (register >> 8);
         }
 
         return register ^ 0xFFFFFFFF;
