@@ -26,7 +26,7 @@ public sealed class KissFft
 	/// Prepares the twiddle tables and factorization for a real-input
 	/// transform of the given length.
 	/// </summary>
-	/// <param name="size">int transform length, power of two >= 4</param>
+	/// <param name="size">Transform length, power of two >= 4</param>
 	public KissFft(int size)
 	{
 		// The length must be a power of two of at least 4. The packed complex transform needs an
@@ -73,7 +73,7 @@ public sealed class KissFft
 	/// <summary>
 	/// Computes the forward FFT of <paramref name="timeData"/>.
 	/// </summary>
-	/// <param name="timeData">float time-domain block, must be of length Size</param>
+	/// <param name="timeData">Time-domain block, must be of length Size</param>
 	/// <param name="spectrum">Receives BinCount complex bins, must be of length BinCount</param>
 	public void Transform(ReadOnlySpan<float> timeData, Span<FftComplex> spectrum)
 	{
