@@ -84,7 +84,7 @@ object Answer(byte[] signature)
     }
 
     int hertz = SignatureContainer.ToHertz(data.SampleRate);
-    double seconds = (data.SampleCountField - Math.Floor(hertz * 0.24)) / hertz;
+    double seconds = ((double)data.SampleCountField - SignatureContainer.ComputeSampleCountField(data.SampleRate, 0)) / hertz;
     if (seconds is < 1 or > 12)
     {
         return new
